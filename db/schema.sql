@@ -13,7 +13,7 @@ CREATE TABLE BatchPriceAdjust (Customer_ID text, Goods_No text, BuPrice numeric(
 CREATE TABLE CentralTask (TaskID serial PRIMARY KEY, TaskName text, BillID text, TaskType text, CreateTime timestamp);
 
 -- Goods, customers and warehouses.
-CREATE TABLE Customer (Customer_ID text PRIMARY KEY, Customer_Na text, Discount numeric(18,4));
+CREATE TABLE Customer (Customer_ID text PRIMARY KEY, Customer_Na text, Abbrev text, Discount numeric(18,4));
 CREATE TABLE Warehouse (Warehouse_No text PRIMARY KEY, Warehouse_Na text);
 CREATE TABLE BarCode (BarCode text PRIMARY KEY, Goods_no text, ColorID text, Long text, Size text);
 CREATE TABLE vGoodsColor (Goods_No text, ColorID text, Color text);
