@@ -1216,7 +1216,7 @@ namespace Torvoza.Kingshop.NewDal
                 command.ExecuteNonQuery();
             }
             //获取调价临时表
-            DataTable dtModifyPrice = GetModifyPrice(ksCustomerID, strCustomerID, tbOriginalGoodsNo);
+            DataTable dtModifyPrice = GetModifyPrice(db, conn, ksCustomerID, strCustomerID, tbOriginalGoodsNo);
 
             string strModifyPriceName = string.Empty;
             if (dtModifyPrice != null && dtModifyPrice.Rows.Count > 0)
@@ -1321,7 +1321,7 @@ namespace Torvoza.Kingshop.NewDal
                 // The price factors are in the GROUP BY so they can be used ungrouped in the
                 // discount expression. The INNER JOIN to vGoodsDpPrice means a style with no batch
                 // price for this customer gets no RenoticeGoods row, and so no detail rows either.
-                sb.AppendLine(" GROUP BY A.Goods_No,CUS.Discount,vdp.DpPriceByBatch");
+                sb.AppendLine(" GROUP BY A.Goods_No,CUS.Discount,vdp.DpPriceByBatch" + (string.IsNullOrWhiteSpace(strModifyPriceName) ? "" : ",MP.BuPrice"));
                 using (DbCommand command = db.GetSqlStringCommand(sb.ToString()))
                 {
                     command.Connection = conn;
@@ -1394,10 +1394,9 @@ namespace Torvoza.Kingshop.NewDal
         /// 获取可调价商品
         /// </summary>
         /// <returns></returns>
-        private DataTable GetModifyPrice(string ksCustomer_ID, string CustomerID, string tbGoodsNoInfo)
+        private DataTable GetModifyPrice(Database db, DbConnection conn, string ksCustomer_ID, string CustomerID, string tbGoodsNoInfo)
         {
             StringBuilder sb = new StringBuilder();
-            Database db = DatabaseService.NewDatabase();
             DbCommand command = null;
             DataTable dt = null;
             try
@@ -1407,9 +1406,7 @@ namespace Torvoza.Kingshop.NewDal
                 // batch-price discount.
                 if (!isJITPrice) return null;
 
-                using (DbConnection conn = db.CreateConnection())
                 {
-                    conn.Open();
                     string tbGoodsNo = DatabaseService.NewTempTableName();
                     sb.Clear();
                     sb.AppendLine("SELECT DISTINCT A.Goods_No");
