@@ -68,5 +68,53 @@ namespace KingshopDal.Tests
             Assert.Equal($"T000001:RS1:W01:1:{today}:T00000100001:4:105.00:1.0000:3/1/0", Notices());
             Assert.Equal("g1:T000001,g2:T000001,g3:T000001,g4:,g5:", Scalar("SELECT string_agg(AutoID || ':' || COALESCE(RenoticeID, ''), ',' ORDER BY AutoID) FROM KS2_JItReturnInfoGoods"));
         }
+
+        [Fact]
+        public void GetAllSendWareHouse_ListsEachNonBlankCodeOnce()
+        {
+            Exec("INSERT INTO WPH_VipShopWarehouse VALUES ('WH1', 'S1'), ('WH2', 'S1'), ('WH3', ''), ('WH4', NULL)");
+
+            DataTable dt = _dal.GetAllSendWareHouse();
+
+            Assert.Equal("sendDelivery", dt.TableName);
+            Assert.Equal(new[] { "S1" }, dt.Rows.Cast<DataRow>().Select(r => r["SendWareCode"].ToString()).ToArray());
+        }
+
+        [Fact]
+        public void SaveJitRefundOrder_SavesNewCompleteBatchesAndReportsTheRejectedBarcodes()
+        {
+            DataSet ds = _dal.GetJITOnlinRefundEmpty();
+            foreach (string sn in new[] { "RS1", "RS3", "RS4" })
+            {
+                ds.Tables["JItReturnInfo"].Rows.Add(ds.Tables["JItReturnInfo"].NewRow().ItemArray);
+                DataRow header = ds.Tables["JItReturnInfo"].Rows[ds.Tables["JItReturnInfo"].Rows.Count - 1];
+                header["ReturnSn"] = sn;
+                header["KSCustomer_ID"] = "VIP01";
+                header["VendorID"] = "V" + sn;
+            }
+            DataTable goods = ds.Tables["JItReturnInfoGoods"];
+            foreach (object[] line in new[] { new object[] { "RS1", "B1", "G1" }, new object[] { "RS3", "B1", "G1" }, new object[] { "RS3", "B2", "G1" },
+                                              new object[] { "RS4", "B1", "G1" }, new object[] { "RS4", "BX", "" } })
+            {
+                DataRow row = goods.NewRow();
+                row["ReturnSn"] = line[0];
+                row["BarCode"] = line[1];
+                row["Goods_no"] = line[2];
+                row["ColorID"] = "01";
+                row["Long"] = "L";
+                row["Size"] = "M";
+                row["Quantity"] = 1;
+                goods.Rows.Add(row);
+            }
+
+            Exception ex = Assert.Throws<Exception>(() => _dal.SaveJitRefundOrder(ds));
+
+            Assert.Contains("RS4", ex.Message);
+            Assert.Contains("BX", ex.Message);
+            Assert.DoesNotContain("RS3", ex.Message);
+            Assert.Equal("RS1::4,RS2::1,RS3:VRS3:2", Scalar(@"SELECT string_agg(ReturnSn || ':' || COALESCE(VendorID, '') || ':'
+                || (SELECT count(*) FROM KS2_JItReturnInfoGoods G WHERE G.ReturnSn = H.ReturnSn), ',' ORDER BY ReturnSn) FROM KS2_JItReturnInfo H"));
+            Assert.Equal(2L, Scalar("SELECT count(DISTINCT AutoID) FROM KS2_JItReturnInfoGoods WHERE ReturnSn = 'RS3'"));
+        }
     }
 }
