@@ -66,6 +66,20 @@ namespace KingshopDal.Tests
             }
         }
 
+        public static DataTable Query(string sql)
+        {
+            using (DbConnection conn = Open())
+            using (DbCommand command = conn.CreateCommand())
+            {
+                command.CommandText = sql;
+                DataTable dt = new DataTable();
+                dt.Load(command.ExecuteReader());
+                dt.PrimaryKey = null;
+                foreach (DataColumn c in dt.Columns) c.ReadOnly = false;
+                return dt;
+            }
+        }
+
         /// <summary>A one-column table of rows, for the jobs that take their keys as a DataTable.</summary>
         public static DataTable Keys(string column, params object[] values)
         {
