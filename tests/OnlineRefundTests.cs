@@ -105,8 +105,8 @@ namespace KingshopDal.Tests
         public void SaveApiOnlineRefund_SavesRefundsOrderLinesAndTheRawApiRows()
         {
             Exec(@"INSERT INTO KS2_OnlineRefund (RefundId, Status, KSCustomer_ID) VALUES ('RF1', 'old', 'SHOP01');
-                   INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, KSCustomer_ID, PlatformID) VALUES ('R3', 'J3', 'JD01', 2);
-                   INSERT INTO KS2_RetailOrderGoods (AutoID, RetailOrderID, BarCode, EOrderGoodsID) VALUES (5, 'R3', 'B1', ''), (6, 'R1', 'B1', '');");
+                   INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, KSCustomer_ID, PlatformID) VALUES ('R3', 'J3', 'JD01', 2), ('R4', 'J4', 'JD01', 18);
+                   INSERT INTO KS2_RetailOrderGoods (AutoID, RetailOrderID, BarCode, EOrderGoodsID) VALUES (5, 'R3', 'B1', ''), (6, 'R4', 'B1', '');");
             DataTable dt = Query("SELECT *, ''::text AS KSCustomer_ID FROM KS2_OnlineRefundInfo WHERE 1 = 2");
             dt.Rows.Add(dt.NewRow());
             dt.Rows.Add(dt.NewRow());
