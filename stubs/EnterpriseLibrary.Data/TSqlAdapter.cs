@@ -12,7 +12,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         private const RegexOptions Ci = RegexOptions.IgnoreCase;
         private static readonly Regex Literal = new Regex("'(?:[^']|'')*'");
         private static readonly Regex Masked = new Regex("\u0001(\\d+)\u0002");
-        private static readonly HashSet<string> Starters = new HashSet<string> { "SELECT", "UPDATE", "INSERT", "DELETE", "EXEC", "CREATE", "WITH" };
+        private static readonly HashSet<string> Starters = new HashSet<string> { "SELECT", "UPDATE", "INSERT", "EXEC", "CREATE" };
 
         public static string Translate(string sql)
         {
@@ -142,13 +142,13 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         /// <summary>
         /// Splits a batch into statements: at ';' and at a top-level keyword that starts a new
-        /// statement, but not at the SELECT of an INSERT ... SELECT, a CTE or a UNION.
+        /// statement, but not at the SELECT of an INSERT ... SELECT or of a CTE.
         /// </summary>
         private static List<string> Split(string text)
         {
             List<string> statements = new List<string>();
             int depth = 0, start = 0;
-            string first = null, previous = null;
+            string first = null;
             bool hasSelect = false;
             foreach (Match m in Regex.Matches(text, @"[();]|\b[A-Za-z_]\w*\b"))
             {
@@ -159,8 +159,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 bool split = word == ";";
                 if (first != null && Starters.Contains(word))
                 {
-                    split = word != "SELECT"
-                        || (previous != "UNION" && previous != "ALL" && (hasSelect || (first != "INSERT" && first != "WITH")));
+                    split = word != "SELECT" || hasSelect || (first != "INSERT" && first != "WITH");
                 }
                 if (split)
                 {
@@ -171,8 +170,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 }
                 if (word == ";") continue;
                 first = first ?? word;
-                hasSelect |= word == "SELECT" || word == "VALUES";
-                previous = word;
+                hasSelect |= word == "SELECT";
             }
             statements.Add(text.Substring(start));
             return statements.Where(x => x.Trim().Length > 0).ToList();
