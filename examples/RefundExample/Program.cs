@@ -25,7 +25,7 @@ DataTable locked = dal.LockOrderProcessStatus(refunds, ref processID);
 Console.WriteLine("Locked by " + processID + ":");
 foreach (DataRow r in locked.Rows)
 {
-    Console.WriteLine("  refund " + r["RefundId"] + ", order " + r["EOrderID"] + ", status " + r["Status"] + ", fee " + r["RefundFee"]);
+    Console.WriteLine("  refund " + r["RefundId"] + ", order " + r["EOrderID"] + ", status " + r["Status"] + ", fee " + ((decimal)r["RefundFee"]).ToString("0.##"));
 }
 dal.UnLockOrderProcessStatus(processID);
 Console.WriteLine("Unlocked.");
