@@ -50,12 +50,12 @@ namespace Torvoza.Common.Dal
             }
             string insert = "INSERT INTO [" + name + "] (" + string.Join(", ", columns.Select(c => "[" + c.ColumnName + "]"))
                 + ") VALUES (" + string.Join(", ", columns.Select((c, i) => "@P" + i)) + ")";
-            foreach (DataRow row in dt.Rows)
+            using (DbCommand command = db.GetSqlStringCommand(insert))
             {
-                if (row.RowState == DataRowState.Deleted) continue;
-                using (DbCommand command = db.GetSqlStringCommand(insert))
+                command.Connection = conn;
+                foreach (DataRow row in dt.Rows)
                 {
-                    command.Connection = conn;
+                    command.Parameters.Clear();
                     for (int i = 0; i < columns.Count; i++)
                     {
                         db.AddInParameter(command, "P" + i, DbType.Object, row[i]);
