@@ -34,15 +34,10 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         public void AddInParameter(DbCommand command, string name, DbType dbType, object value)
         {
             NpgsqlParameter parameter = new NpgsqlParameter { ParameterName = name };
-            if (value is string || value is bool)
+            if (value == null || value == DBNull.Value || value is string || value is bool)
             {
                 parameter.NpgsqlDbType = NpgsqlDbType.Unknown;
-                parameter.Value = value is bool b ? (b ? "1" : "0") : value;
-            }
-            else if (value == null || value == DBNull.Value)
-            {
-                parameter.NpgsqlDbType = NpgsqlDbType.Unknown;
-                parameter.Value = DBNull.Value;
+                parameter.Value = value is bool b ? (b ? "1" : "0") : value ?? DBNull.Value;
             }
             else
             {
