@@ -111,7 +111,7 @@ namespace KingshopDal.Tests
             Exec(@"UPDATE KS2_RetailOrder SET PlatformID = 2 WHERE RetailOrderID = 'R1';
                    INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, MergeRetailOrderID) VALUES ('R2', 'E2', 'R1');
                    INSERT INTO KS2_OnlineRefund (RefundId, EOrderID, BarCode, Created) VALUES
-                       ('RF1', 'E1', 'B1', '2026-03-01'), ('RF2', 'E2', 'B1', '2026-03-05'), ('RF3', 'E9', 'B1', '2026-03-09');");
+                       ('RF1', 'E1', 'B1', '2026-03-01'), ('RF2', 'E2', 'B1', '2026-03-05'), ('RF3', 'E9', 'B1', '2026-03-09'), ('RF4', '', 'B1', '2026-03-10');");
             DataSet ds = new DataSet();
             ds.Tables.Add(Keys("RenoticeApplyID", "A1"));
 
