@@ -187,16 +187,11 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return s.Length - 1;
         }
 
+        /// <summary>Where pattern first stands outside parentheses, or -1.</summary>
         private static int TopIndex(string s, string pattern)
         {
-            int depth = 0;
-            foreach (Match m in Regex.Matches(s, @"[()]|" + pattern, Ci))
-            {
-                if (m.Value == "(") depth++;
-                else if (m.Value == ")") depth--;
-                else if (depth == 0) return m.Index;
-            }
-            return -1;
+            List<string> parts = SplitTop(s, pattern);
+            return parts.Count > 1 ? parts[0].Length : -1;
         }
 
         private static List<string> SplitTop(string s, string pattern)
