@@ -373,11 +373,11 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine(", B.PlatformID, B.ReturnWarehouse, B.Customer_ID,C.Goods_no, C.ColorID, C.Long, C.Size");
                     sb.AppendLine(" From " + tbRefundOrder + " T");
                     // The order is matched through GetEOrderIDByRetailOrderID, and the line
-                    // through the order-level barcode.
+                    // through the refund's barcode.
                     sb.AppendLine(" INNER JOIN KS2_RetailOrder A on T.EorderID=dbo.GetEOrderIDByRetailOrderID(A.RetailOrderID)");
-                    sb.AppendLine(" INNER JOIN KS2_RetailOrderGoods AG on A.RetailOrderID=AG.RetailOrderID And AG.BarCode=A.BarCode");
+                    sb.AppendLine(" INNER JOIN KS2_RetailOrderGoods AG on A.RetailOrderID=AG.RetailOrderID And AG.BarCode=T.BarCode");
                     sb.AppendLine(" INNER JOIN KS2_Customer B ON A.KSCustomer_ID = B.KSCustomer_ID");
-                    sb.AppendLine(" INNER JOIN Barcode C ON A.Barcode = C.Barcode");
+                    sb.AppendLine(" INNER JOIN Barcode C ON T.BarCode = C.Barcode");
 
                     using (DbCommand command = db.GetSqlStringCommand(sb.ToString()))
                     {
@@ -921,7 +921,7 @@ namespace Torvoza.Kingshop.NewDal
                         // "none" and null statuses are stored as null; every other status is
                         // mapped to the unified status ID. An unmapped status throws here, before
                         // the temp table is built.
-                        dr["Status"] = dr["Status"] != null && dr["Status"].ToString() != "none"
+                        dr["Status"] = dr["Status"] != DBNull.Value && dr["Status"].ToString() != "none"
                                            ? ConvertGoodsRefundStatusIDOtherPlatFormID(ConvertService.ConvertToString(dr["EOrderID"]), dr["Status"].ToString())
                                            : null;
                     }
@@ -992,7 +992,7 @@ namespace Torvoza.Kingshop.NewDal
                         }
                         else
                         {
-                            dr["Status"] = dr["Status"] != null && dr["Status"].ToString() != "none"
+                            dr["Status"] = dr["Status"] != DBNull.Value && dr["Status"].ToString() != "none"
                                               ? ConvertGoodsRefundStatusIDOtherPlatFormID(ConvertService.ConvertToString(dr["EOrderID"]), dr["Status"].ToString())
                                               : null;
                         }
@@ -1304,9 +1304,9 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine(", CASE WHEN ISNULL(vdp.DpPriceByBatch,0)=0 THEN 1 ELSE (SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity))/vdp.DpPriceByBatch END");
                 }
                 // The tax rate is zero when the average price is zero, so the division below never
-                // runs on zero. Otherwise it is the summed NotTaxPrice over the average unit
-                // price, because the multiply and divide by SUM(Quantity) cancel each other.
-                sb.AppendLine(",CASE WHEN ISNULL(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity),0)=0 THEN 0 ELSE (SUM(A.NotTaxPrice)*SUM(A.Quantity)/SUM(A.Quantity))/(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity)) END");
+                // runs on zero. Otherwise it is the quantity-weighted average NotTaxPrice over the
+                // average unit price.
+                sb.AppendLine(",CASE WHEN ISNULL(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity),0)=0 THEN 0 ELSE (SUM(A.NotTaxPrice*A.Quantity)/SUM(A.Quantity))/(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity)) END");
                 sb.AppendLine(" ");
                 sb.AppendLine(" FROM KS2_JItReturnInfoGoods A");
                 if (!string.IsNullOrWhiteSpace(strModifyPriceName))
@@ -1889,7 +1889,8 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine("SELECT A.RefundId,RA.RenoticeID, KRG.RetailOrderID,KRG.AutoID,A.CompanyName,A.ExpressNo,A.LogisticsID");
                 sb.AppendLine("INTO [" + tbUpdateRenotice + "]");
                 sb.AppendLine("FROM KS2_OnlineRefund A");
-                sb.AppendLine("INNER JOIN KS2_RetailOrderGoods KRG ON KRG.EOrderGoodsID=A.EOrderGoodsID");
+                // A refund without a sub-order ID reaches only the order line that was saved with it.
+                sb.AppendLine("INNER JOIN KS2_RetailOrderGoods KRG ON KRG.EOrderGoodsID=A.EOrderGoodsID AND (ISNULL(A.EOrderGoodsID,'') <> '' OR KRG.RefundID = A.RefundId)");
                 sb.AppendLine("INNER JOIN KS2_RenoticeApplyGoods RAG ON RAG.KSAutoID=KRG.AutoID");
                 sb.AppendLine("INNER JOIN KS2_RenoticeApply RA ON RA.RenoticeApplyID=RAG.RenoticeApplyID");
                 sb.AppendLine("INNER JOIN [" + tbOlineRefundTemp + "] TA ON A.RefundId = TA.RefundId");
@@ -1915,13 +1916,13 @@ namespace Torvoza.Kingshop.NewDal
                 // check skips notices whose remark already ends with the same pair, so a repeat
                 // run does not append it twice. A null remark makes the NOT LIKE unknown, so such
                 // notices are not updated.
-                sb.AppendLine("UPDATE Renotice SET Remark =CAST(A.Remark AS VARCHAR(MAX)) + '，' + B.CompanyName + '，' + B.ExpressNo");
+                sb.AppendLine("UPDATE Renotice SET Remark =CAST(A.Remark AS VARCHAR(MAX)) + '，' + ISNULL(B.CompanyName,'') + '，' + ISNULL(B.ExpressNo,'')");
                 sb.AppendLine(",Manual_ID=B.ExpressNo");
                 sb.AppendLine("FROM Renotice A");
                 // When several refunds point at one notice, MAX picks one carrier and one tracking
                 // number for it.
                 sb.AppendLine("INNER JOIN (SELECT RenoticeID,MAX(CompanyName) CompanyName,MAX(ExpressNo) ExpressNo FROM [" + tbUpdateRenotice + "] GROUP BY RenoticeID) B ON A.RenoticeID = B.RenoticeID");
-                sb.AppendLine("WHERE A.Remark NOT LIKE '%，' + B.CompanyName + '，' + B.ExpressNo");
+                sb.AppendLine("WHERE A.Remark NOT LIKE '%，' + ISNULL(B.CompanyName,'') + '，' + ISNULL(B.ExpressNo,'')");
                 using (DbCommand command = db.GetSqlStringCommand(sb.ToString()))
                 {
                     command.Connection = conn;
@@ -2206,8 +2207,8 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine(" INNER JOIN [" + tbTemp + "] B ON C.RefundId = B.RefundId");
                     // Rows without a sub-order ID are applied only for platforms 2, 38, 39 and 43,
                     // and only when they carry a SKU. The join still goes through the stored
-                    // refund's EOrderGoodsID.
-                    sb.AppendLine(" WHERE ISNULL(B.SubOrderId,'') = '' AND ISNULL(B.SkuId,'') <> '' AND K.PlatformID IN (2,38,39,43) ");
+                    // refund's EOrderGoodsID, and the line must be of the refund's order and SKU.
+                    sb.AppendLine(" WHERE ISNULL(B.SubOrderId,'') = '' AND ISNULL(B.SkuId,'') <> '' AND K.PlatformID IN (2,38,39,43) AND K.EOrderID = B.OrderID AND A.BarCode = B.SkuId ");
                     using (command = db.GetSqlStringCommand(sb.ToString()))
                     {
                         command.Connection = conn;

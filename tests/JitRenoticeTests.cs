@@ -45,7 +45,7 @@ namespace KingshopDal.Tests
 
             Assert.Equal("VIP02" + Environment.NewLine, error);
             Assert.Equal($"T000001:PO1:W01:1:{today}:T00000100001:3:110.00:0.5500:2/1/0,T000002:PO2:W01:1:{today}:T00000200001:1:90.00:0.4500:1/0/0", Notices());
-            Assert.Equal(1.6364m, Scalar("SELECT round(TaxRate, 4) FROM RenoticeGoods WHERE RenoticeID = 'T000001'"));
+            Assert.Equal(0.7879m, Scalar("SELECT round(TaxRate, 4) FROM RenoticeGoods WHERE RenoticeID = 'T000001'"));
             Assert.Equal("g1:T000001,g2:T000001,g3:T000002,g4:,g5:", Scalar("SELECT string_agg(AutoID || ':' || COALESCE(RenoticeID, ''), ',' ORDER BY AutoID) FROM KS2_JItReturnInfoGoods"));
             Assert.Equal("channelRenotice:T000001,channelRenotice:T000002", Scalar("SELECT string_agg(TaskName || ':' || BillID, ',' ORDER BY BillID) FROM CentralTask"));
             Assert.Equal(0, Scalar("SELECT COALESCE(RenoticeStatus, 0) FROM KS2_JItReturnInfo WHERE ReturnSn = 'RS1'"));

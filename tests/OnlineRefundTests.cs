@@ -105,13 +105,15 @@ namespace KingshopDal.Tests
         public void SaveApiOnlineRefund_SavesRefundsOrderLinesAndTheRawApiRows()
         {
             Exec(@"INSERT INTO KS2_OnlineRefund (RefundId, Status, KSCustomer_ID) VALUES ('RF1', 'old', 'SHOP01');
-                   INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, KSCustomer_ID, PlatformID) VALUES ('R3', 'J3', 'JD01', 2), ('R4', 'J4', 'JD01', 18);
-                   INSERT INTO KS2_RetailOrderGoods (AutoID, RetailOrderID, BarCode, EOrderGoodsID) VALUES (5, 'R3', 'B1', ''), (6, 'R4', 'B1', '');");
+                   INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, KSCustomer_ID, PlatformID) VALUES ('R3', 'J3', 'JD01', 2), ('R4', 'J4', 'JD01', 18), ('R5', 'J5', 'JD01', 2);
+                   INSERT INTO KS2_RetailOrderGoods (AutoID, RetailOrderID, BarCode, EOrderGoodsID) VALUES (5, 'R3', 'B1', ''), (6, 'R4', 'B1', ''), (7, 'R5', 'B1', ''), (8, 'R3', 'B2', '');
+                   INSERT INTO KS2_RenoticeApply (RenoticeApplyID, RenoticeID, RetailOrderID) VALUES ('A5', 'N5', 'R3'), ('A7', 'N7', 'R5');
+                   INSERT INTO KS2_RenoticeApplyGoods (RenoticeApplyID, AutoID, KSAutoID) VALUES ('A5', 5, 5), ('A7', 7, 7);");
             DataTable dt = Query("SELECT *, ''::text AS KSCustomer_ID FROM KS2_OnlineRefundInfo WHERE 1 = 2");
             dt.Rows.Add(dt.NewRow());
             dt.Rows.Add(dt.NewRow());
             foreach (var (row, values) in dt.Rows.Cast<DataRow>().Zip(new[] {
-                new object[] { "RF1", "E1", "E1-1", "", "SHOP01", 2, "SF", "SF100" }, new object[] { "RF3", "J3", "", "B1", "JD01", 1, null, null } }))
+                new object[] { "RF1", "E1", "E1-1", "", "SHOP01", 2, "SF", "SF100" }, new object[] { "RF3", "J3", "", "B1", "JD01", 1, "JD", "JD9" } }))
             {
                 row["RefundID"] = values[0];
                 row["OrderID"] = values[1];
@@ -130,11 +132,12 @@ namespace KingshopDal.Tests
 
             _dal.SaveApiOnlineRefund(dt);
 
-            Assert.Equal("RF1:SUCCESS:0:148.5000:3:E1-1:SF100,RF3:SUCCESS:1:148.5000:3::", Scalar(@"SELECT string_agg(RefundId || ':' || Status || ':' || HasGoodReturn
+            Assert.Equal("RF1:SUCCESS:0:148.5000:3:E1-1:SF100,RF3:SUCCESS:1:148.5000:3::JD9", Scalar(@"SELECT string_agg(RefundId || ':' || Status || ':' || HasGoodReturn
                 || ':' || RefundFee || ':' || Num || ':' || EOrderGoodsID || ':' || COALESCE(ExpressNo, ''), ',' ORDER BY RefundId) FROM KS2_OnlineRefund"));
             Assert.Equal("B1", Scalar("SELECT Barcode FROM KS2_OnlineRefund WHERE RefundId = 'RF3'"));
-            Assert.Equal("1:RF1:SUCCESS:148.5000:0,2:-:-:-:-,5:RF3:SUCCESS:148.5000:1,6:-:-:-:-", Scalar(@"SELECT string_agg(AutoID || ':' || COALESCE(RefundID, '-')
+            Assert.Equal("1:RF1:SUCCESS:148.5000:0,2:-:-:-:-,5:RF3:SUCCESS:148.5000:1,6:-:-:-:-,7:-:-:-:-,8:-:-:-:-", Scalar(@"SELECT string_agg(AutoID || ':' || COALESCE(RefundID, '-')
                 || ':' || COALESCE(RefundStatus, '-') || ':' || COALESCE(RefundAmount::text, '-') || ':' || COALESCE(HasGoodsReturn::text, '-'), ',' ORDER BY AutoID) FROM KS2_RetailOrderGoods"));
+            Assert.Equal("5:JD9,7:", Scalar("SELECT string_agg(AutoID || ':' || COALESCE(ReturnExpressNo, ''), ',' ORDER BY AutoID) FROM KS2_RetailOrderGoods WHERE AutoID IN (5, 7)"));
             Assert.Equal("RF1:size,RF3:size", Scalar("SELECT string_agg(RefundID || ':' || RefundReason, ',' ORDER BY RefundID) FROM KS2_OnlineRefundInfo"));
 
             dt.Rows[0]["RefundReason"] = "colour";

@@ -69,20 +69,20 @@ namespace KingshopDal.Tests
         }
 
         [Fact]
-        public void GetOXOReturnOnlineRefund_MatchesTheOrderThroughItsChannelNumberAndOrderBarcode()
+        public void GetOXOReturnOnlineRefund_MatchesTheOrderThroughItsChannelNumberAndTheLineThroughTheRefundsBarcode()
         {
             DataTable input = Keys("Order_Return_Id", "OX1");
             input.Columns.Add("EOrderID");
             input.Columns.Add("BarCode");
             input.Columns.Add("Quantity", typeof(int));
             input.Columns.Add("Return_Reason");
-            input.Rows[0].ItemArray = new object[] { "OX1", "E1", "B1", 1, "size" };
+            input.Rows[0].ItemArray = new object[] { "OX1", "E1", "B2", 1, "size" };
 
             DataRow row = _dal.GetOXOReturnOnlineRefund(input).Rows.Cast<DataRow>().Single();
 
             Assert.Equal("OX1", row["RefundId"]);
-            Assert.Equal(50m, row["DiscountPrice"]);
-            Assert.Equal("M", row["Size"]);
+            Assert.Equal(60m, row["DiscountPrice"]);
+            Assert.Equal("L", row["Size"]);
             Assert.Equal("W01", row["ReturnWarehouse"]);
         }
 

@@ -57,7 +57,7 @@ namespace KingshopDal.Tests
                    INSERT INTO KS2_RetailOrderGoods (AutoID, RetailOrderID, EOrderGoodsID) VALUES (3, 'R2', 'E2-1');");
 
             _dal.UpateRefundStatus(Refunds(new object[] { "RF1", "E1", "E1-1", "DONE", 0 }, new object[] { "RF2", "E1", "E1-2", "wait", 1 },
-                                           new object[] { "RF3", "E2", "E2-1", "done", 1 }), 18);
+                                           new object[] { "RF3", "E2", "E2-1", DBNull.Value, 1 }), 18);
             Assert.Equal("1:RF1:SUCCESS:1,2:RF2:WAIT_SELLER_AGREE:1,3:-:-:-1", Lines());
 
             DataTable unmapped = Refunds(new object[] { "RF9", "E1", "E1-1", "done", 0 }, new object[] { "RF8", "E1", "E1-2", "odd", 0 });
@@ -78,7 +78,7 @@ namespace KingshopDal.Tests
                                                        new object[] { "RF3", "E2", "E2-1", "any", 1 }), 40);
             Assert.Equal("1:RF1:WAIT_SELLER_CONFIRM_GOODS:1,2:RF2:SUCCESS:-1,3:-:-:-1", Lines());
 
-            _dal.UpateRefundStatusBySubOrderID(Refunds(new object[] { "RF3", "E2", "E2-1", "shut", 0 }), 2);
+            _dal.UpateRefundStatusBySubOrderID(Refunds(new object[] { "RF3", "E2", "E2-1", "shut", 0 }, new object[] { "RF4", "E9", "E9-1", DBNull.Value, 0 }), 2);
             Assert.Equal("1:RF1:WAIT_SELLER_CONFIRM_GOODS:1,2:RF2:SUCCESS:-1,3:RF3:CLOSED:-1", Lines());
         }
     }
