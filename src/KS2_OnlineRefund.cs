@@ -96,10 +96,10 @@ namespace Torvoza.Kingshop.NewDal
                         command.Connection = conn;
                         command.ExecuteNonQuery();
                     }
-                    string tbJMetro = DatabaseService.NewTempTableName();
+                    string tbReceivedBarcode = DatabaseService.NewTempTableName();
                     sb.Clear();
                     sb.AppendLine("SELECT a.PureceiptID, bc.BarCode, og.WebBarcodeNum, a.Quantity ActualQuantity");
-                    sb.AppendLine("    INTO " + tbJMetro);
+                    sb.AppendLine("    INTO " + tbReceivedBarcode);
                     sb.AppendLine("    FROM " + tbFromSizeInfo + " a");
                     sb.AppendLine("         INNER JOIN BarCode bc ON a.Goods_no = bc.Goods_no AND a.ColorID = bc.ColorID AND a.long = bc.Long AND a.Size = bc.Size");
                     // Received sizes are kept only when the barcode also exists as online goods
@@ -123,8 +123,8 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine(" ,case when ISNULL(PUT.ReturnLogisticsName,'')='' then KSRG.ReturnLogisticsName else PUT.ReturnLogisticsName end ReturnLogisticsName");
                     // TOP 1 keeps one value when a barcode appears more than once for a receipt,
                     // so each goods row stays one row.
-                    sb.AppendLine(" ,(SELECT TOP 1 pr.WebBarcodeNum FROM " + tbJMetro + " pr WHERE PUT.PureceiptID = pr.PureceiptID AND APPG.BarCode = pr.BarCode ) WebBarcodeNum");
-                    sb.AppendLine(",(SELECT TOP 1 pr.ActualQuantity FROM " + tbJMetro + " pr WHERE PUT.PureceiptID = pr.PureceiptID AND APPG.BarCode = pr.BarCode ) ActualQuantity");
+                    sb.AppendLine(" ,(SELECT TOP 1 pr.WebBarcodeNum FROM " + tbReceivedBarcode + " pr WHERE PUT.PureceiptID = pr.PureceiptID AND APPG.BarCode = pr.BarCode ) WebBarcodeNum");
+                    sb.AppendLine(",(SELECT TOP 1 pr.ActualQuantity FROM " + tbReceivedBarcode + " pr WHERE PUT.PureceiptID = pr.PureceiptID AND APPG.BarCode = pr.BarCode ) ActualQuantity");
                     sb.AppendLine(" FROM PuReceipt PUT");
                     sb.AppendLine(" INNER JOIN Renotice REE on PUT.RenoticeID=REE.RenoticeID");
                     // 线上退单对退货通知单：一对一关系
@@ -265,10 +265,10 @@ namespace Torvoza.Kingshop.NewDal
                         command.Connection = conn;
                         command.ExecuteNonQuery();
                     }
-                    string tbJMetro = DatabaseService.NewTempTableName();
+                    string tbReceivedBarcode = DatabaseService.NewTempTableName();
                     sb.Clear();
                     sb.AppendLine("SELECT a.RenoticeApplyID, a.CheckID, bc.BarCode, og.WebBarcodeNum, a.Quantity ActualQuantity");
-                    sb.AppendLine("    INTO " + tbJMetro);
+                    sb.AppendLine("    INTO " + tbReceivedBarcode);
                     sb.AppendLine("    FROM " + tbFromSizeInfo + " a");
                     sb.AppendLine("         INNER JOIN BarCode bc ON a.Goods_no = bc.Goods_no AND a.ColorID = bc.ColorID AND a.long = bc.Long AND a.Size = bc.Size");
                     sb.AppendLine("         INNER JOIN KS2_OnlineGoods og ON a.KSCustomer_ID = og.KSCustomer_ID AND og.Barcode = bc.BarCode");
@@ -290,7 +290,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine(" INNER JOIN KS2_RetailOrder KSR on KSR.RetailOrderID=APP.RetailOrderID");
                     sb.AppendLine(" INNER JOIN KS2_RetailOrderGoods KSRG on KSR.RetailOrderID=KSRG.RetailOrderID AND APPG.KSAutoID=KSRG.AutoID");
                     //关联得到实际入库数据
-                    sb.AppendLine("    INNER JOIN " + tbJMetro + " pr ON APP.RenoticeApplyID = pr.RenoticeApplyID AND APP.CheckID = pr.CheckID AND APPG.BarCode = pr.BarCode ");
+                    sb.AppendLine("    INNER JOIN " + tbReceivedBarcode + " pr ON APP.RenoticeApplyID = pr.RenoticeApplyID AND APP.CheckID = pr.CheckID AND APPG.BarCode = pr.BarCode ");
                     sb.AppendLine(" Where 1=1 AND ISNULL(APP.RenoticeID,'') = '' ");
                     sb.AppendLine(" And Exists(SELECT 1 FROM [" + tbPureceiptInfo + "] CA WHERE CA.RenoticeApplyID=APP.RenoticeApplyID)");
                     using (DbCommand command = db.GetSqlStringCommand(sb.ToString()))
