@@ -911,11 +911,11 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     conn.Open();
 
-                    KS2_OrderStatus ddal = new KS2_OrderStatus();
+                    KS2_OrderStatus dalOrderStatus = new KS2_OrderStatus();
                     // The mapping list is kept in an instance field for
                     // ConvertGoodsRefundStatusIDOtherPlatFormID, so one instance should not run
                     // two updates for different platforms at the same time.
-                    _ks_GoodsRefundStatusExListOtherPlatformID = ddal.GetKS2_OrderGoodsRefundStatus(platformID);
+                    _ks_GoodsRefundStatusExListOtherPlatformID = dalOrderStatus.GetKS2_OrderGoodsRefundStatus(platformID);
                     foreach (DataRow dr in dtOnlineRefund.Rows)
                     {
                         // "none" and null statuses are stored as null; every other status is
@@ -979,8 +979,8 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     conn.Open();
 
-                    KS2_OrderStatus ddal = new KS2_OrderStatus();
-                    _ks_GoodsRefundStatusExListOtherPlatformID = ddal.GetKS2_OrderGoodsRefundStatus(platformID);
+                    KS2_OrderStatus dalOrderStatus = new KS2_OrderStatus();
+                    _ks_GoodsRefundStatusExListOtherPlatformID = dalOrderStatus.GetKS2_OrderGoodsRefundStatus(platformID);
                     foreach (DataRow dr in dtOnlineRefund.Rows)
                     {
                         // Platform 40 does not go through the mapping. Refunds with goods returned
@@ -1066,7 +1066,7 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = db.CreateConnection())
                 {
                     conn.Open();
-                    bool isNSVipPO = ConvertService.ConvertToBool(Fgs.DAL.Generic.GetOptions(db, conn, "KS2_JITCreateRenoticeNoSplitByVipPO"));
+                    bool isNoSplitByVipPO = ConvertService.ConvertToBool(Fgs.DAL.Generic.GetOptions(db, conn, "KS2_JITCreateRenoticeNoSplitByVipPO"));
                     int sizeCount = Tool.GetSizeCount();
 
                     //获取所有未生成通知单退供单
@@ -1111,7 +1111,7 @@ namespace Torvoza.Kingshop.NewDal
                         // When the option is on, all matched PO numbers of one batch go onto a
                         // single notice. When it is off, each PO gets its own notice, and POs that
                         // do not match are logged and skipped.
-                        if (isNSVipPO)
+                        if (isNoSplitByVipPO)
                         {
                             DataTable dtVipPo = dtPoCooperationNo.Copy();
                             // If no PO matched, no notice is made for this batch. Its lines keep
