@@ -618,7 +618,7 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     conn.Open();
 
-                    string strRight = (new KS2_Customer()).GetRightCustomer(userNo, conn);
+                    string strRight = new KS2_Customer().GetRightCustomer(userNo, conn);
                     Tool.CreateClusteredIndex(db, conn, sb, strRight, "Customer_ID");
                     //是否抓取指定电商
                     string kscusttemp = string.Empty;
@@ -898,7 +898,7 @@ namespace Torvoza.Kingshop.NewDal
         {
             // The incoming table is logged as XML before any change. A table that has no DataSet
             // is added to a new one so that GetXml can be used.
-            System.Data.DataSet debugDs = new System.Data.DataSet();
+            DataSet debugDs = new DataSet();
             if (dtOnlineRefund.DataSet != null) debugDs = dtOnlineRefund.DataSet;
             else debugDs.Tables.Add(dtOnlineRefund);
             Log.Instance.SaveLog("KS2_OnlineRefund(UpateRefundStatus)", debugDs.GetXml());
@@ -960,13 +960,13 @@ namespace Torvoza.Kingshop.NewDal
         }
 
         /// <summary>
-        /// 基于子订单更新退款状态 (sprint51-RD6 天猫、抖音、京东、拼多多收货OXO化，至统一后的渠道退供单)
+        /// 基于子订单更新退款状态 (天猫、抖音、京东、拼多多收货OXO化，至统一后的渠道退供单)
         /// </summary>
         /// <param name="dtOnlineRefund"></param>
         /// <param name="platformID">平台ID</param>
         public void UpateRefundStatusBySubOrderID(DataTable dtOnlineRefund, int platformID)
         {
-            System.Data.DataSet debugDs = new System.Data.DataSet();
+            DataSet debugDs = new DataSet();
             if (dtOnlineRefund.DataSet != null) debugDs = dtOnlineRefund.DataSet;
             else debugDs.Tables.Add(dtOnlineRefund);
             Log.Instance.SaveLog("KS2_OnlineRefund(UpateRefundStatusBySubOrderID)", debugDs.GetXml());
@@ -1476,7 +1476,6 @@ namespace Torvoza.Kingshop.NewDal
         private string GetRowSizeStringForCol(int sizeCount, string SizePre, string QuePre, string asName)
         {
             StringBuilder sb = new StringBuilder();
-            sb.Clear();
             // Columns are numbered from 1, so they line up with the S1..Sn names that
             // Commons.GetListSizeString produces for the same count.
             for (int i = 1; i <= sizeCount; i++)
