@@ -1406,29 +1406,27 @@ namespace Torvoza.Kingshop.NewDal
                 // batch-price discount.
                 if (!isJITPrice) return null;
 
-                {
-                    string tbGoodsNo = DatabaseService.NewTempTableName();
-                    sb.Clear();
-                    sb.AppendLine("SELECT DISTINCT A.Goods_No");
-                    sb.AppendLine(" into [" + tbGoodsNo + "]");
-                    sb.AppendLine(" FROM [" + tbGoodsNoInfo + "] A");
+                string tbGoodsNo = DatabaseService.NewTempTableName();
+                sb.Clear();
+                sb.AppendLine("SELECT DISTINCT A.Goods_No");
+                sb.AppendLine(" into [" + tbGoodsNo + "]");
+                sb.AppendLine(" FROM [" + tbGoodsNoInfo + "] A");
 
-                    using (command = db.GetSqlStringCommand(sb.ToString()))
-                    {
-                        command.Connection = conn;
-                        command.ExecuteNonQuery();
-                    }
-                    Tool.CreateClusteredIndex(db, conn, sb, tbGoodsNo, "Goods_No");
-                    string tbPriceTable = Fgs.DAL.Price.GetPriceTableByBatch(db, conn, CustomerID, tbGoodsNoInfo);
-                    sb.Length = 0;
-                    sb.AppendLine("SELECT DISTINCT A.Goods_No,B.BuPrice");
-                    sb.AppendLine("FROM [" + tbGoodsNoInfo + "] A");
-                    sb.AppendLine("INNER JOIN [" + tbPriceTable + "] B ON A.Goods_No=B.Goods_No");
-                    using (command = db.GetSqlStringCommand(sb.ToString()))
-                    {
-                        command.Connection = conn;
-                        dt = db.ExecuteDataSet(command).Tables[0];
-                    }
+                using (command = db.GetSqlStringCommand(sb.ToString()))
+                {
+                    command.Connection = conn;
+                    command.ExecuteNonQuery();
+                }
+                Tool.CreateClusteredIndex(db, conn, sb, tbGoodsNo, "Goods_No");
+                string tbPriceTable = Fgs.DAL.Price.GetPriceTableByBatch(db, conn, CustomerID, tbGoodsNoInfo);
+                sb.Length = 0;
+                sb.AppendLine("SELECT DISTINCT A.Goods_No,B.BuPrice");
+                sb.AppendLine("FROM [" + tbGoodsNoInfo + "] A");
+                sb.AppendLine("INNER JOIN [" + tbPriceTable + "] B ON A.Goods_No=B.Goods_No");
+                using (command = db.GetSqlStringCommand(sb.ToString()))
+                {
+                    command.Connection = conn;
+                    dt = db.ExecuteDataSet(command).Tables[0];
                 }
                 return dt;
             }
